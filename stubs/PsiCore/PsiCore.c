@@ -307,13 +307,28 @@ static int matchFingerprint(X509 *certificate, const char *value)
     return strcmp(hex, value) == 0;
 }
 
+static const char *attributeNames[] = { "SHA-1 Fingerprint", "Subject", "Issuer" };
+
+/* The attribute's place in attributeNames, or -1 when it is none of them. */
+static int attributeIndex(Obj *attribute)
+{
+    for (int i = 0; is(attribute, ATTRIBUTE) && i < 3; i++)
+        if (strcmp(attribute->name, attributeNames[i]) == 0)
+            return i;
+    return -1;
+}
+
 static int matches(X509 *certificate, Obj *attribute)
 {
-    if (strcmp(attribute->name, "SHA-1 Fingerprint") == 0)
+    switch (attributeIndex(attribute))
+    {
+    case 0:
         return matchFingerprint(certificate, attribute->text);
-    if (strcmp(attribute->name, "Subject") == 0)
+    case 1:
         return matchName(X509_get_subject_name(certificate), attribute->text);
-    return matchName(X509_get_issuer_name(certificate), attribute->text);
+    default:
+        return matchName(X509_get_issuer_name(certificate), attribute->text);
+    }
 }
 
 Obj *PsiFindCertificates(Obj *store, Obj *list)
@@ -325,7 +340,7 @@ Obj *PsiFindCertificates(Obj *store, Obj *list)
     for (int j = 0; j < list->count; j++)
     {
         Obj *a = list->items[j];
-        if (!is(a, ATTRIBUTE) || (strcmp(a->name, "SHA-1 Fingerprint") && strcmp(a->name, "Subject") && strcmp(a->name, "Issuer")))
+        if (attributeIndex(a) < 0)
         {
             snprintf(message, sizeof message, "Unknown attribute %s", is(a, ATTRIBUTE) ? a->name : "(not an attribute)");
             return result(NULL, UNKNOWN_ATTRIBUTE, message);
@@ -379,7 +394,9 @@ int PsiGetValueLength(Obj *r)
 
 int PsiGetValue(Obj *r, unsigned char *buffer, int size)
 {
-    int length = PsiGetValueLength(r) < size ? PsiGetValueLength(r) : size;
+    int length = PsiGetValueLength(r);
+    if (length > size)
+        length = size;
     if (!buffer || length <= 0)
         return 0;
     memcpy(buffer, r->value, length);
