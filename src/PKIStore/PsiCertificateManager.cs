@@ -4,7 +4,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using Psi;
 using System.Linq;
 
 namespace Dorvafen.ScriptExchangeAdapter.PKIStore

@@ -220,10 +220,3 @@ namespace Dorvafen.ScriptExchangeAdapter.PKIStore
 
     }
 }
-
-namespace Psi
-{
-    public class PsiCore
-    {
-    }
-}
