@@ -118,7 +118,7 @@ namespace Dorvafen.ScriptExchangeAdapter.PKIStore
             }
 
             this.result.Value = PsiCore.PsiFindCertificates(this.store.Value, attributelist.Value);
-            if (this.result.IsCallSucessful())
+            if (this.result.IsCallSuccessful())
             {
                 certificates.Value = PsiCore.PsiGetCertificates(this.result.Value); // Get certificates object
 
@@ -214,7 +214,7 @@ namespace Dorvafen.ScriptExchangeAdapter.PKIStore
             /// Determine if the call was successful or not.
             /// </summary>
             /// <returns>return true if call was successful otherwise false.</returns>
-            public Boolean IsCallSucessful()
+            public Boolean IsCallSuccessful()
             {
                 Int32 result = PsiCore.PsiIsCallSuccessful(this.Value);
                 if (result == 0)
